@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Obdalia.Int.Platform.BSPSpire;
 using Xunit;
 using Endpoint = Obdalia.Int.Platform.BSPSpire.SpireStructures.SpireEndpoint;
 
-namespace BSPSpire.Tests
+namespace Obdalia.Int.Platform.BSPSpire.Tests
 {
     public class SpireStructuresTests
     {

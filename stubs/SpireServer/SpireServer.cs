@@ -140,9 +140,13 @@ namespace SpireServer
                 records.Add(record);
                 Located(response, 201, request, record["id"].ToString());
             }
-            else if (id == "" || record == null)
+            else if (id == "")
             {
-                Answer(response, id == "" ? 405 : 404, Message(id == "" ? "Method not allowed" : "Record " + id + " not found"));
+                Answer(response, 405, Message("Method not allowed"));
+            }
+            else if (record == null)
+            {
+                Answer(response, 404, Message("Record " + id + " not found"));
             }
             else if (request.HttpMethod == "GET")
             {

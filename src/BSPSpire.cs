@@ -110,8 +110,8 @@ namespace Obdalia.Int.Platform.BSPSpire
             try
             {
                 // Resets the filter and document fields before reading, so a value left over from
-                // an earlier request cannot leak into this one. The other entry points do not
-                // reset them, and they keep whatever a parameter does not overwrite.
+                // an earlier request cannot leak into this one. The list entry points reset the
+                // filter and date fields; the others keep whatever a parameter does not overwrite.
                 InitRequestParams();
                 ReadRequestParams(xmlRequest);
                 // Credentials and host must be read from the stored configuration before
@@ -179,6 +179,7 @@ namespace Obdalia.Int.Platform.BSPSpire
             XmlNode response;
             try
             {
+                InitFilterParams();
                 ReadRequestParams(xmlRequest);
                 response = WriteFrameworkResponseXml(xmlRequest, XmlAttributeString.Xml.ToString(), _responseStatusList, doGetItemList);
             }
@@ -198,6 +199,7 @@ namespace Obdalia.Int.Platform.BSPSpire
             XmlNode response;
             try
             {
+                InitFilterParams();
                 ReadRequestParams(xmlRequest);
                 response = WriteFrameworkResponseXml(xmlRequest, XmlAttributeString.Xml.ToString(), _responseStatusList, doGetAddressList);
             }
@@ -217,6 +219,7 @@ namespace Obdalia.Int.Platform.BSPSpire
             XmlNode response;
             try
             {
+                InitFilterParams();
                 ReadRequestParams(xmlRequest);
                 response = WriteFrameworkResponseXml(xmlRequest, XmlAttributeString.Xml.ToString(), _responseStatusList, doGetTransactionList);
             }
@@ -236,6 +239,7 @@ namespace Obdalia.Int.Platform.BSPSpire
             XmlNode response;
             try
             {
+                InitFilterParams();
                 ReadRequestParams(xmlRequest);
                 response = WriteFrameworkResponseXml(xmlRequest, XmlAttributeString.Xml.ToString(), _responseStatusList, doGetPartnerList);
             }
@@ -759,6 +763,18 @@ namespace Obdalia.Int.Platform.BSPSpire
             _priceVerification = string.Empty;
         }
 
+        // The list entry points reset only the filter and date fields, so the duplicate-PO flag
+        // and price-verification mode that an export has loaded stay for its VerifyPrice.
+        private void InitFilterParams()
+        {
+            _matchCriteria = string.Empty;
+            _matchValue = string.Empty;
+            _matchFrom = string.Empty;
+            _matchTo = string.Empty;
+            _documentStartDate = string.Empty;
+            _documentEndDate = string.Empty;
+        }
+
 
         private void GetCommonConfigSettings()
         {
@@ -1195,7 +1211,7 @@ namespace Obdalia.Int.Platform.BSPSpire
             SpireStructures.Log.Trace(endpoint.Endpoint, _printDetailed);
             jsonResponse = SpireStructures.HttpRequests.Get(SpireCredentials, endpoint);
             SpireStructures.Log.Trace(string.Format(RESPONSE_STRING, curMethodName, jsonResponse.ToString(Formatting.None)), _printDetailed);
-            string orderNo = jsonResponse.GetValue(SpireFields.SALES_ORDER_NUMBER).ToString();
+            string orderNo = jsonResponse.GetValue(transactionType == TransactionType.SALES_INVOICE ? SpireFields.SALES_INVOICE_NUMBER : SpireFields.SALES_ORDER_NUMBER).ToString();
 
             // Example key: a sales order with number "SO100" and id 123 gives "01_SO100_123" from
             // TransactionKey.ToString.
@@ -2160,8 +2176,7 @@ namespace Obdalia.Int.Platform.BSPSpire
         /// <summary>
         /// Returns false when the incoming customerPO matches a PO on an existing document for the
         /// same customer number. The check runs only when CHECKDUPPONUMBER is true. If the request
-        /// has no customerPO, poNum stays empty, and it still matches any existing document of that
-        /// customer whose PO is blank.
+        /// has no customerPO, poNum stays empty and is no duplicate.
         /// </summary>
         private bool CheckDuplicatePO(XmlNode xmlRequestSpire, string transactionType, string customerNumber, out string poNum)
         {
@@ -2184,7 +2199,7 @@ namespace Obdalia.Int.Platform.BSPSpire
                 {
                     
                 }
-                if (po.Contains(poNum))
+                if (!string.IsNullOrEmpty(poNum) && po.Contains(poNum))
                 {
                     return false;
                 }

@@ -63,6 +63,10 @@ namespace Obdalia.Int.Platform.BSPSpire.Tests
                 Assert.Equal(new[] { "BOLT-10", "NUT-10", "WASHER-10" }, Host.Texts(response, "//Item/ItemCode"));
                 Assert.Equal(new[] { "N", "1", "BOLT-10", "Hex bolt 10 mm" }, Host.Texts(response, "//Item[1]/*"));
                 Assert.Equal(new[] { "Success: Item Sync Successful" }, Host.Statuses(response));
+
+                // A list takes no filter over from an earlier request.
+                host.Plugin.GetTransactionList(host.Sample("orders.xml"));
+                Assert.Equal(4, Host.Texts(host.Plugin.GetItemList(Host.Request()), "//Item/ItemCode").Length);
             }
         }
 
@@ -93,6 +97,13 @@ namespace Obdalia.Int.Platform.BSPSpire.Tests
                 Assert.Equal(new[] { "BOLT-10", "NUT-10" }, order["items"].Select(i => (string)i["inventory"]["partNo"]));
                 // The partner's PRICEVERIFICATION assigns the Spire price over the EDI price 0.10.
                 Assert.Equal(new[] { "0.12", "0.12" }, new[] { (string)order["items"][1]["unitPrice"], (string)order["items"][1]["retailPrice"] });
+
+                // An invoice is keyed by its invoice number, as the invoice list keys it.
+                XmlDocument invoice = host.Sample("export.xml");
+                invoice.SelectSingleNode("//Transaction/@TransactionType").Value = "Sales Invoice";
+                response = host.Plugin.ExportTransactions(invoice);
+                Assert.Equal("Info: Export Successful: Spire ID = 5003", Host.Statuses(response)[1]);
+                Assert.Equal(new[] { "02_5003_3", "02_5003_3" }, Host.Texts(response, "//Status/@TransactionKey"));
             }
         }
 

@@ -82,6 +82,8 @@ namespace Obdalia.Int.Platform.BSPSpire.Tests
         {
             using (Host host = new Host())
             {
+                // An earlier list's number range does not hide order 1001 from the check.
+                host.Plugin.GetTransactionList(host.Sample("orders.xml"));
                 Assert.Equal(new[] { "Error: Duplicate Purchase Order Number PO-7001" }, Host.Statuses(host.Plugin.ExportTransactions(Export(host, customerPO: "PO-7001"))));
                 host.Plugin.ExportTransactions(Export(host));
                 Assert.Equal(new[] { "Error: Duplicate Purchase Order Number PO-7003" }, Host.Statuses(host.Plugin.ExportTransactions(Export(host))));
@@ -91,6 +93,10 @@ namespace Obdalia.Int.Platform.BSPSpire.Tests
                 XmlDocument other = Export(host);
                 other.SelectSingleNode("//customerNo").InnerText = "C200";
                 Assert.Equal("Info: Export Successful: Spire ID = 1006", Host.Statuses(host.Plugin.ExportTransactions(other))[1]);
+
+                // An order without a PO is no duplicate of an earlier one without a PO.
+                host.Plugin.ExportTransactions(Export(host, customerPO: ""));
+                Assert.Equal("Info: Export Successful: Spire ID = 1008", Host.Statuses(host.Plugin.ExportTransactions(Export(host, customerPO: "")))[1]);
             }
         }
 

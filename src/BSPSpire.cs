@@ -10,6 +10,8 @@ using Obdalia.Int.Platform.BSPPlugin;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Formatting = Newtonsoft.Json.Formatting;
+using ExtraPathOptions = Obdalia.Int.Platform.BSPSpire.SpireStructures.SpireEndpoint.ExtraPathOptions;
+using ExtraPathParameters = Obdalia.Int.Platform.BSPSpire.SpireStructures.SpireEndpoint.ExtraPathParameters;
 
 namespace Obdalia.Int.Platform.BSPSpire
 {
@@ -933,17 +935,17 @@ namespace Obdalia.Int.Platform.BSPSpire
             string curMethodName = MethodBase.GetCurrentMethod().Name;
             SpireStructures.Log.MethodStarted(curMethodName);
             
-            xmlWriter.WriteStartElement("DocumentElement");
+            xmlWriter.WriteStartElement(FrameworkXml.DOCUMENT_ELEMENT);
 
             JObject jsonTransaction;
             SpireStructures.SpireEndpoint endpoint = new SpireStructures.SpireEndpoint(
                 _host,
                 "",
                 _company,
-                "inventory/items/" +
-                    string.Format("{0}limit=10000" , "?") +
-                    string.Format("{0}sort={1}",  "&", SpireFields.PART_NUMBER) +
-                    string.Format("{0}filter={{{1}}}",  "&", BuildFilterParameter(TransactionType.ITEM)),
+                ExtraPathOptions.ITEM_LIST +
+                    string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
+                    string.Format(ExtraPathParameters.ORDER_BY, ExtraPathParameters.AND_CHAR, SpireFields.PART_NUMBER) +
+                    string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameter(TransactionType.ITEM)),
                 _useHTTP,
                 _useAPIV1);
 
@@ -971,17 +973,17 @@ namespace Obdalia.Int.Platform.BSPSpire
             string curMethodName = MethodBase.GetCurrentMethod().Name;
             SpireStructures.Log.MethodStarted(curMethodName);
 
-            xmlWriter.WriteStartElement("DocumentElement");
+            xmlWriter.WriteStartElement(FrameworkXml.DOCUMENT_ELEMENT);
 
             JObject jsonTransaction;
             SpireStructures.SpireEndpoint endpoint = new SpireStructures.SpireEndpoint(
                 _host,
                 "",
                 _company,
-                "customers/" +
-                    string.Format("{0}limit=10000" , "?") +
-                    string.Format("{0}sort={1}",  "&", SpireFields.CUSTOMER_NUMBER) +
-                    string.Format("{0}filter={{{1}}}", "&", BuildFilterParameter(TransactionType.PARTNER)), 
+                ExtraPathOptions.CUSTOMER_LIST +
+                    string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
+                    string.Format(ExtraPathParameters.ORDER_BY, ExtraPathParameters.AND_CHAR, SpireFields.CUSTOMER_NUMBER) +
+                    string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameter(TransactionType.PARTNER)), 
                 _useHTTP, 
                 _useAPIV1);
 
@@ -1010,17 +1012,17 @@ namespace Obdalia.Int.Platform.BSPSpire
             string curMethodName = MethodBase.GetCurrentMethod().Name;
             SpireStructures.Log.MethodStarted(curMethodName);
 
-            xmlWriter.WriteStartElement("DocumentElement");
+            xmlWriter.WriteStartElement(FrameworkXml.DOCUMENT_ELEMENT);
 
             JObject jsonTransaction;
             SpireStructures.SpireEndpoint endpoint = new SpireStructures.SpireEndpoint(
                 _host,
                 "",
                 _company,
-                "customers/" +
-                    string.Format("{0}limit=10000" , "?") +
-                    string.Format("{0}sort={1}", "&", SpireFields.CUSTOMER_NUMBER) +
-                    string.Format("{0}filter={{{1}}}", "&", BuildFilterParameter(TransactionType.ADDRESS)), 
+                ExtraPathOptions.CUSTOMER_LIST +
+                    string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
+                    string.Format(ExtraPathParameters.ORDER_BY, ExtraPathParameters.AND_CHAR, SpireFields.CUSTOMER_NUMBER) +
+                    string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameter(TransactionType.ADDRESS)), 
                 _useHTTP, 
                 _useAPIV1);
 
@@ -1056,17 +1058,17 @@ namespace Obdalia.Int.Platform.BSPSpire
             {
                 case TransactionType.SALES_ORDER:
                     key = TransactionType.SALES_ORDER;
-                    typePrefix = "sales/orders/" +
-                        string.Format("{0}limit=10000" , "?") +
-                        string.Format("{0}sort={1}", "&", SpireFields.SALES_ORDER_NUMBER) +
-                        string.Format("{0}filter={{{1}}}", "&", BuildFilterParameter(key));
+                    typePrefix = ExtraPathOptions.SALES_ORDERS +
+                        string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
+                        string.Format(ExtraPathParameters.ORDER_BY, ExtraPathParameters.AND_CHAR, SpireFields.SALES_ORDER_NUMBER) +
+                        string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameter(key));
                     break;
                 case TransactionType.SALES_INVOICE:
                     key = TransactionType.SALES_INVOICE;
-                    typePrefix = "sales/invoices/" +
-                        string.Format("{0}limit=10000" , "?") +
-                        string.Format("{0}sort={1}", "&", SpireFields.SALES_INVOICE_NUMBER) +
-                        string.Format("{0}filter={{{1}}}", "&", BuildFilterParameter(key));
+                    typePrefix = ExtraPathOptions.SALES_INVOICES +
+                        string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
+                        string.Format(ExtraPathParameters.ORDER_BY, ExtraPathParameters.AND_CHAR, SpireFields.SALES_INVOICE_NUMBER) +
+                        string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameter(key));
                     break;
                 default:
                     throw new Exception(ErrorAndWarningMessages.TRANSACTION_TYPE_INVALID);
@@ -1141,11 +1143,11 @@ namespace Obdalia.Int.Platform.BSPSpire
             switch (transactionType)
             {
                 case TransactionType.SALES_ORDER:
-                    typePrefix = "sales/orders/";
+                    typePrefix = ExtraPathOptions.SALES_ORDERS;
                     typeValue = TransactionType.ForPartnerLevelSettings.SALES_ORDER;
                     break;
                 case TransactionType.SALES_INVOICE:
-                    typePrefix = "sales/invoices/";
+                    typePrefix = ExtraPathOptions.SALES_INVOICES;
                     typeValue = TransactionType.ForPartnerLevelSettings.SALES_INVOICE;
                     break;
                 default:
@@ -1259,10 +1261,10 @@ namespace Obdalia.Int.Platform.BSPSpire
                 switch (transactionType)
                 {
                     case TransactionType.SALES_ORDER:
-                        typePrefix = "sales/orders/";
+                        typePrefix = ExtraPathOptions.SALES_ORDERS;
                         break;
                     case TransactionType.SALES_INVOICE:
-                        typePrefix = "sales/invoices/";
+                        typePrefix = ExtraPathOptions.SALES_INVOICES;
                         break;
                     default:
                         throw new Exception(ErrorAndWarningMessages.TRANSACTION_TYPE_INVALID);
@@ -1984,7 +1986,7 @@ namespace Obdalia.Int.Platform.BSPSpire
                 // The element is named customerPO so that CollectExistingTransactionData can read
                 // it back with SpireFields.CUSTOMER_PO_NUMBER. The id element, named with
                 // SpireFields.ID, is read back the same way.
-                xmlWriter.WriteStartElement("customerPO");
+                xmlWriter.WriteStartElement(SpireFields.CUSTOMER_PO_NUMBER);
                 xmlWriter.WriteValue(customerPONum);
                 xmlWriter.WriteEndElement();
 
@@ -2082,21 +2084,21 @@ namespace Obdalia.Int.Platform.BSPSpire
             XmlTextWriter writer = new XmlTextWriter(stream, System.Text.Encoding.UTF8);
             // Builds a minimal request that carries only the DOCUMENTTYPE parameter, which the
             // list call uses to choose orders or invoices.
-            writer.WriteStartElement("TcBspFrameworkRequest");
+            writer.WriteStartElement(FrameworkXml.REQUEST_NODE);
 
-            writer.WriteStartElement("RequestSchema");
+            writer.WriteStartElement(FrameworkXml.REQUEST_SCHEMA);
             writer.WriteEndElement();
 
-            writer.WriteStartElement("ResponseSchema");
+            writer.WriteStartElement(FrameworkXml.RESPONSE_SCHEMA);
             writer.WriteEndElement();
 
-            writer.WriteStartElement("RequestData");
-            writer.WriteAttributeString("Mode", "Xml");
+            writer.WriteStartElement(FrameworkXml.REQUEST_DATA);
+            writer.WriteAttributeString(FrameworkXml.RESPONSE_DATA_MODE_ATTRIBUTE, FrameworkXml.RESPONSE_DATA_MODE_XML);
 
-            writer.WriteStartElement("Parameters");
-            writer.WriteStartElement("Parameter");
+            writer.WriteStartElement(FrameworkXml.PARAMETERS);
+            writer.WriteStartElement(FrameworkXml.PARAMETER);
             writer.WriteAttributeString("Type", "Transaction");
-            writer.WriteAttributeString("Name", "DOCUMENTTYPE");
+            writer.WriteAttributeString("Name", FrameworkParams.DOCUMENT_TYPE);
             writer.WriteString(transactionType);
             writer.WriteEndElement();
             writer.WriteEndElement();
@@ -2294,8 +2296,8 @@ namespace Obdalia.Int.Platform.BSPSpire
             }
 
             // Call Spire to get prices from all Items
-            var endPoint = "inventory/items/" + string.Format("{0}limit=10000" , "?") +
-                string.Format("{0}filter={{{1}}}",  "&", BuildFilterParameterOr(SpireFields.PART_NUMBER, existingEDIPrice.Keys.Select(x => x.Item2).ToList()));
+            var endPoint = ExtraPathOptions.ITEM_LIST + string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
+                string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameterOr(SpireFields.PART_NUMBER, existingEDIPrice.Keys.Select(x => x.Item2).ToList()));
             SpireStructures.SpireEndpoint endpoint = new SpireStructures.SpireEndpoint(
                 _host, "",
                 _company,
@@ -2477,7 +2479,7 @@ namespace Obdalia.Int.Platform.BSPSpire
             } 
         }
         #region converters
-        public XmlDocument ParseJSONToXML(JObject jsonTransaction, string rootNodeName = "Transaction")
+        public XmlDocument ParseJSONToXML(JObject jsonTransaction, string rootNodeName = XmlImport.TRANSACTION)
         {
             if (string.IsNullOrWhiteSpace(rootNodeName))
             {

@@ -612,7 +612,6 @@ namespace Obdalia.Int.Platform.BSPSpire
         {
             SpireStructures.SpireEndpoint endPoint = new SpireStructures.SpireEndpoint(_host, "status", "", "", _useHTTP, _useAPIV1);
             SpireStructures.Log.Trace(endPoint.Endpoint, _printDetailed);
-            JObject response = new JObject();
             // Throws a NullReferenceException if the status response has no "version" property.
             return SpireStructures.HttpRequests.Get(new NetworkCredential(_userName, _password), endPoint).GetValue("version").ToString();
         }
@@ -641,9 +640,8 @@ namespace Obdalia.Int.Platform.BSPSpire
         private void ReadConfigData(XmlNode xmlConfig)
         {
             // Get just the inner XML and then make it a document so we can pass it back and select it directly.
-            string tempString = xmlConfig.InnerXml;
             XmlDocument tempXml = new XmlDocument();
-            tempXml.LoadXml(tempString);
+            tempXml.LoadXml(xmlConfig.InnerXml);
             XmlNode parms = tempXml.SelectSingleNode(string.Format(XmlPath.ALL, FrameworkXml.PARAMETERS));
             ReadRequestParams(parms);
         }
@@ -852,9 +850,8 @@ namespace Obdalia.Int.Platform.BSPSpire
             SpireStructures.Log.MethodStarted(curMethodName);
 
             xmlWriter.WriteStartElement(FrameworkXml.RESPONSE_STATUS_NODE);
-            foreach (ResponseStatus status in lstResponseStatus)
+            foreach (ResponseStatus responseStatus in lstResponseStatus)
             {
-                ResponseStatus responseStatus = status;
                 xmlWriter.WriteStartElement(FrameworkXml.RESPONSE_STATUS);
                 switch (responseStatus.transactionStatusMode)
                 {
@@ -1353,19 +1350,19 @@ namespace Obdalia.Int.Platform.BSPSpire
             bool exists = false;
             if (!string.IsNullOrEmpty(_matchFrom) && !string.IsNullOrEmpty(_matchTo))
             {
-                exists = (@string.CompareTo(_matchFrom) >= 0) ? true : false ;
+                exists = @string.CompareTo(_matchFrom) >= 0;
                 if (exists)
                 {
-                    exists = (@string.CompareTo(_matchTo) <= 0) ? true : false ;
+                    exists = @string.CompareTo(_matchTo) <= 0;
                 }
             }
             else if (!string.IsNullOrEmpty(_matchFrom))
             {
-                exists = (@string.CompareTo(_matchFrom) >= 0) ? true : false ;
+                exists = @string.CompareTo(_matchFrom) >= 0;
             }
             else if (!string.IsNullOrEmpty(_matchTo))
             {
-                exists = (@string.CompareTo(_matchTo) <= 0) ? true : false ;
+                exists = @string.CompareTo(_matchTo) <= 0;
             }
             return exists;
         }
@@ -2296,12 +2293,11 @@ namespace Obdalia.Int.Platform.BSPSpire
             }
 
             // Call Spire to get prices from all Items
-            var endPoint = ExtraPathOptions.ITEM_LIST + string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
-                string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameterOr(SpireFields.PART_NUMBER, existingEDIPrice.Keys.Select(x => x.Item2).ToList()));
             SpireStructures.SpireEndpoint endpoint = new SpireStructures.SpireEndpoint(
                 _host, "",
                 _company,
-                endPoint,
+                ExtraPathOptions.ITEM_LIST + string.Format(ExtraPathParameters.MAX_LIMIT, ExtraPathParameters.START_CHAR) +
+                    string.Format(ExtraPathParameters.FILTER, ExtraPathParameters.AND_CHAR, BuildFilterParameterOr(SpireFields.PART_NUMBER, existingEDIPrice.Keys.Select(x => x.Item2).ToList())),
                 _useHTTP,
                 _useAPIV1);
             SpireStructures.Log.Trace(endpoint.Endpoint, _printDetailed);
@@ -2497,7 +2493,7 @@ namespace Obdalia.Int.Platform.BSPSpire
         /// </summary>
         public JObject ParseXMLToJSON(XmlNode xmlTransaction, bool omitRootObject = true)
         {
-            return JObject.Parse(JsonConvert.SerializeXmlNode(xmlTransaction, Newtonsoft.Json.Formatting.None, omitRootObject));
+            return JObject.Parse(JsonConvert.SerializeXmlNode(xmlTransaction, Formatting.None, omitRootObject));
         }
         #endregion
     }

@@ -233,31 +233,31 @@ namespace Obdalia.Int.Platform.BSPSpire
                         while (isCompare)
                         {
                             // can be stacked in any order
-                            if ((i + 1) < filterData.Count
-                                && filterData[(i + 1)][0] == filterData[(i)][0]
-                                && filterData[(i + 1)][2].Contains("THAN"))
+                            if (i + 1 < filterData.Count
+                                && filterData[i + 1][0] == filterData[i][0]
+                                && filterData[i + 1][2].Contains("THAN"))
                             {
-                                switch (filterData[(i + 1)][2])
+                                switch (filterData[i + 1][2])
                                 {
                                     case "LESS_THAN":
                                         completeFilter.Append(FilterParameters.AND
                                             + String.Format(FilterParameters.LESS_THAN_MIDDLE
-                                            , filterData[(i + 1)][1]));
+                                            , filterData[i + 1][1]));
                                         break;
                                     case "GREATER_THAN":
                                         completeFilter.Append(FilterParameters.AND
                                             + String.Format(FilterParameters.GREATER_THAN_MIDDLE
-                                            , filterData[(i + 1)][1]));
+                                            , filterData[i + 1][1]));
                                         break;
                                     case "LESS_THAN_EQUAL":
                                         completeFilter.Append(FilterParameters.AND
                                             + String.Format(FilterParameters.LESS_THAN_EQUAL_MIDDLE
-                                            , filterData[(i + 1)][1]));
+                                            , filterData[i + 1][1]));
                                         break;
                                     case "GREATER_THAN_EQUAL":
                                         completeFilter.Append(FilterParameters.AND
                                             + String.Format(FilterParameters.GREATER_THAN_EQUAL_MIDDLE
-                                            , filterData[(i + 1)][1]));
+                                            , filterData[i + 1][1]));
                                         break;
                                     default:
                                         throw new ArgumentException("Invalid filter operation");
@@ -324,8 +324,7 @@ namespace Obdalia.Int.Platform.BSPSpire
             private static JObject Write(NetworkCredential credentials, SpireEndpoint endPoint, JObject data, String contentType, String method)
             {
                 JObject responseData;
-                var dataString = data.ToString();
-                var dataBytes = System.Text.Encoding.UTF8.GetBytes(dataString);
+                var dataBytes = System.Text.Encoding.UTF8.GetBytes(data.ToString());
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endPoint.Endpoint);
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;

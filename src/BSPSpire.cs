@@ -1241,7 +1241,7 @@ namespace Obdalia.Int.Platform.BSPSpire
 
         private void doImportTxn(XmlNode xmlRequest, XmlTextWriter xmlWriter)
         {
-            XmlNode xmlInvoicesSpire;
+            XmlNode xmlTransactionSpire;
             SpireStructures.SpireEndpoint endpoint = null;
             TransactionKey keyData = new TransactionKey(); 
             string curMethodName = MethodBase.GetCurrentMethod().Name;
@@ -1274,12 +1274,12 @@ namespace Obdalia.Int.Platform.BSPSpire
                 SpireStructures.Log.Trace(string.Format(RESPONSE_STRING, curMethodName, jsonTransactionSpire.ToString(Formatting.None)), _printDetailed);
                 // The default root "Transaction" wraps the JSON, so the two helpers below can find
                 // a Transaction node.
-                xmlInvoicesSpire = ParseJSONToXML(jsonTransactionSpire);
+                xmlTransactionSpire = ParseJSONToXML(jsonTransactionSpire);
 
-                AddTransactionKeyToTransactionNode(xmlInvoicesSpire, keyData);
-                AddRequiredNodesToImportXml(xmlInvoicesSpire, keyData.transactionType);
+                AddTransactionKeyToTransactionNode(xmlTransactionSpire, keyData);
+                AddRequiredNodesToImportXml(xmlTransactionSpire, keyData.transactionType);
 
-                xmlInvoicesSpire.WriteTo(xmlWriter);                
+                xmlTransactionSpire.WriteTo(xmlWriter);                
             }
 
             SpireStructures.Log.MethodEnded(curMethodName);
@@ -2324,22 +2324,21 @@ namespace Obdalia.Int.Platform.BSPSpire
             }
             
             // comparing EDI price and Spire price
-            foreach (var spireItem in existingEDIPrice)
+            foreach (var ediPrice in existingEDIPrice)
             {
-                var compareKey = new KeyValuePair<Tuple<string, string>, string>(spireItem.Key, spireItem.Value);
                 // If no ERP item matches, FirstOrDefault yields a null price. That differs from
                 // any non-null EDI price.
-                var compareKey2 = new KeyValuePair<Tuple<string, string>, string>(spireItem.Key, existingSpirePrice.Where(spireItem2 => spireItem2.Key.Equals(spireItem.Key)).FirstOrDefault().Value);
+                var spirePrice = new KeyValuePair<Tuple<string, string>, string>(ediPrice.Key, existingSpirePrice.Where(spireItem => spireItem.Key.Equals(ediPrice.Key)).FirstOrDefault().Value);
 
                 switch (_priceVerification)
                 {
                     case FrameworkParams.PriceVerification.VER_VALIDATE:
                         // Prices are compared as text, so "10.0" and "10.00" count as different.
-                        if (compareKey.Value != compareKey2.Value)
+                        if (ediPrice.Value != spirePrice.Value)
                         {
                             _responseStatusList.Add(new ResponseStatus(
                                 StatusSeverity.Error, 
-                                string.Format(ErrorAndWarningMessages.PRICE_DIFFERENCE, compareKey.Key, compareKey.Value, compareKey2.Value), 
+                                string.Format(ErrorAndWarningMessages.PRICE_DIFFERENCE, ediPrice.Key, ediPrice.Value, spirePrice.Value), 
                                 null, 
                                 TransactionMode.Export));
                             CanProceed = false;
@@ -2356,26 +2355,26 @@ namespace Obdalia.Int.Platform.BSPSpire
                         foreach (XmlNode eachItem in itemsNode)
                         {
                             if (!string.IsNullOrWhiteSpace(eachItem.InnerText)
-                                && eachItem.SelectSingleNode(string.Format(XmlPath.PARENT_CHILDREN, SpireFields.INVENTORY, SpireFields.PART_NUMBER)).InnerText == compareKey2.Key.Item2)
+                                && eachItem.SelectSingleNode(string.Format(XmlPath.PARENT_CHILDREN, SpireFields.INVENTORY, SpireFields.PART_NUMBER)).InnerText == spirePrice.Key.Item2)
                             {
                                 if (eachItem.SelectSingleNode(SpireFields.RETAIL_PRICE) != null)
                                 {
-                                    eachItem.SelectSingleNode(SpireFields.RETAIL_PRICE).InnerText = compareKey2.Value;
+                                    eachItem.SelectSingleNode(SpireFields.RETAIL_PRICE).InnerText = spirePrice.Value;
                                 }
                                 else
                                 {
                                     XmlElement retailPrice = eachItem.OwnerDocument.CreateElement(SpireFields.RETAIL_PRICE);
-                                    retailPrice.InnerText = compareKey2.Value;
+                                    retailPrice.InnerText = spirePrice.Value;
                                     eachItem.AppendChild(retailPrice);
                                 }
                                 if (eachItem.SelectSingleNode(SpireFields.UNIT_PRICE) != null)
                                 {
-                                    eachItem.SelectSingleNode(SpireFields.UNIT_PRICE).InnerText = compareKey2.Value;
+                                    eachItem.SelectSingleNode(SpireFields.UNIT_PRICE).InnerText = spirePrice.Value;
                                 }
                                 else
                                 {
                                     XmlElement unitPrice = eachItem.OwnerDocument.CreateElement(SpireFields.UNIT_PRICE);
-                                    unitPrice.InnerText = compareKey2.Value;
+                                    unitPrice.InnerText = spirePrice.Value;
                                     eachItem.AppendChild(unitPrice);
                                 }
                             }
@@ -2384,11 +2383,11 @@ namespace Obdalia.Int.Platform.BSPSpire
                     // The EDI price is kept and a Warning is added. The export always goes ahead
                     // in this mode.
                     case FrameworkParams.PriceVerification.VER_EDI_PRICE:
-                        if (compareKey.Value != compareKey2.Value)
+                        if (ediPrice.Value != spirePrice.Value)
                         {
                             _responseStatusList.Add(new ResponseStatus(
                                 StatusSeverity.Warning, 
-                                string.Format(ErrorAndWarningMessages.PRICE_DIFFERENCE, compareKey.Key, compareKey.Value, compareKey2.Value) +
+                                string.Format(ErrorAndWarningMessages.PRICE_DIFFERENCE, ediPrice.Key, ediPrice.Value, spirePrice.Value) +
                                 " " + ErrorAndWarningMessages.EDI_PRICE_ASSIGN, 
                                 null, 
                                 TransactionMode.Export));
